@@ -123,6 +123,24 @@ namespace Tests
         }
 
         [Fact]
+        public void DioramaLoadedLaterIsLaidOutFromItsOriginalEnds()
+        {
+            GameFlowMC.gMaxPlayers = 1;
+            SceneDiorama diorama = Add<SceneDiorama>("Diorama", false);
+            diorama.m_PlayerTargets = Targets(0f, 2f, 4f, 6f, 8f);
+
+            diorama.gameObject.SetActive(true);
+            Assert.Equal(1, ActiveCount(diorama.m_PlayerTargets));
+            Assert.Equal(4f, diorama.m_PlayerTargets[0].position.x);
+
+            GameFlowMC.gMaxPlayers = 3;
+            SceneDioramaPatches.ApplyCurrentPlayerCount();
+            Assert.Equal(3, ActiveCount(diorama.m_PlayerTargets));
+            Assert.Equal(0f, diorama.m_PlayerTargets[0].position.x);
+            Assert.Equal(8f, diorama.m_PlayerTargets[2].position.x);
+        }
+
+        [Fact]
         public void ClickingAButtonSetsTheRoster()
         {
             OpenNewCampaign();
