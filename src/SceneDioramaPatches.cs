@@ -28,8 +28,8 @@ namespace FTK_MultiMax_Rework
 
         private static void ApplyLayout(SceneDiorama diorama, int count)
         {
-            Transform[] targets = diorama == null ? null : diorama.m_PlayerTargets;
-            if (targets == null || targets.Length == 0 || targets[0] == null || targets[targets.Length - 1] == null)
+            Transform[] targets = diorama.m_PlayerTargets;
+            if (targets == null || targets.Length == 0 || targets[0] == null)
                 return;
 
             Vector3[] basePositions;

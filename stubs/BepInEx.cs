@@ -15,15 +15,9 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; private set; }
-
-        public string Name { get; private set; }
-
-        public string Version { get; private set; }
     }
 
     // The loader's folders, which the host sets.
@@ -50,18 +44,18 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
+        private readonly string _path;
+
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
+            _path = configPath;
         }
-
-        public string ConfigFilePath { get; private set; }
 
         // Gives the value that the file holds under [section], else the default, which is then
         // written into the file under its section.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            List<string> lines = File.Exists(ConfigFilePath) ? new List<string>(File.ReadAllLines(ConfigFilePath)) : new List<string>();
+            List<string> lines = File.Exists(_path) ? new List<string>(File.ReadAllLines(_path)) : new List<string>();
             string[] entry = new string[] { "# " + description, key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture), "" };
             int start = lines.IndexOf("[" + section + "]");
             if (start < 0)
@@ -80,8 +74,8 @@ namespace BepInEx.Configuration
                 }
                 lines.InsertRange(i, entry);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllLines(ConfigFilePath, lines.ToArray());
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllLines(_path, lines.ToArray());
             return new ConfigEntry<T>(defaultValue);
         }
     }

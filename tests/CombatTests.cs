@@ -40,7 +40,7 @@ namespace Tests
                 cow.m_WeaponID = "Sword";
                 P[i] = cow.m_CurrentDummy = Add<CharacterDummy>("PlayerDummy" + i);
                 P[i].m_CharacterOverworld = cow;
-                Place(P[i], i, "P" + i);
+                Place(P[i], i, "P" + i, i);
                 _session.m_PlayerDummies[P[i].m_FID] = P[i];
             }
             for (int i = 0; i < 3; i++)
@@ -48,16 +48,16 @@ namespace Tests
                 E[i] = Add<EnemyDummy>("Enemy" + i);
                 E[i].m_CurrentHealth = 10;
                 E[i].m_EnemyCombat.m_WeaponAsset = Add<Weapon>("Claw");
-                Place(E[i], i, "E" + i);
+                Place(E[i], i, "E" + i, 10 + i);
                 _session.m_EnemyDummies[E[i].m_FID] = E[i];
             }
         }
 
-        private static void Place(CharacterDummy dummy, int index, string name)
+        private static void Place(CharacterDummy dummy, int index, string name, int id)
         {
             dummy.m_DioramaTargetIndex = index;
             dummy.GameLogID = name;
-            dummy.m_FID = new FTKPlayerID(name.GetHashCode());
+            dummy.m_FID = new FTKPlayerID(id);
         }
 
         private static AttackAttempt Attack(CharacterDummy attacker, CharacterDummy target)
