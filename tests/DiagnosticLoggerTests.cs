@@ -38,7 +38,8 @@ namespace Tests
         // The log's text written since the given count of lines.
         private static string LogSince(int lines)
         {
-            return string.Join("\n", LogLines(), lines, LogLines().Length - lines);
+            string[] all = LogLines();
+            return string.Join("\n", all, lines, all.Length - lines);
         }
 
         [Fact]
@@ -144,7 +145,8 @@ namespace Tests
 
                 string expected = Path.Combine(Path.GetDirectoryName(typeof(DiagnosticLogger).Assembly.Location), "FTK-MultiMax-Reforged-Selletra-diagnostic.log");
                 Assert.Equal(expected, DiagnosticLogger.LogPath);
-                Assert.Contains("[BOOT] BUILD=", LogLines()[LogLines().Length - 2]);
+                string[] log = LogLines();
+                Assert.Contains("[BOOT] BUILD=", log[log.Length - 2]);
             }
             finally
             {
