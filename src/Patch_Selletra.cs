@@ -112,7 +112,7 @@ namespace FTK_MultiMax_Rework
                 if (num == 0)  // 如果是中间的敌人
                 {
                     CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(2); //获取右边的角色
-                    if (characterDummy && characterDummy.m_IsAlive)
+                    if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
                     {
                         __result = characterDummy;
                         return false;
@@ -123,7 +123,7 @@ namespace FTK_MultiMax_Rework
                     if (num == 1) //如果是最左边的敌人
                     {
                         CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(0); //获取中间的角色
-                        if (characterDummy && characterDummy.m_IsAlive)
+                        if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
                         {
                             __result = characterDummy;
                             return false;

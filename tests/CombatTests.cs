@@ -129,6 +129,11 @@ namespace Tests
             E[2].m_IsAlive = false;
             Assert.Null(E[0].GetLeftDummy());
             Assert.Null(E[0].GetRightDummy());
+
+            E[2].m_IsAlive = true;
+            E[0].m_DidFlee = E[2].m_DidFlee = true;
+            Assert.Null(E[0].GetRightDummy());
+            Assert.Null(E[1].GetRightDummy());
         }
 
         [Fact]
