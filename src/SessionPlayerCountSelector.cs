@@ -769,11 +769,13 @@ namespace FTK_MultiMax_Rework
 
             uiCharacterCreateRoot root = _activeRoot;
             // The count is confirmed but kept as pending, so BeginSelection can apply it once a
-            // creation root becomes active.
+            // creation root becomes active. Clearing the root makes that happen even when the
+            // same hidden root is shown again.
             if (root == null || !root.gameObject.activeInHierarchy)
             {
                 _pendingCount = count;
                 _applyPendingAfterRootSetup = false;
+                _activeRoot = null;
                 Main.Log("Flexible player selector: received roster count " + count + " before character creation UI was active; will apply it when the screen opens.");
                 return;
             }

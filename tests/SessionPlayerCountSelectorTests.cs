@@ -248,6 +248,13 @@ namespace Tests
             Assert.Equal(3, GameFlowMC.gMaxPlayers);
             Assert.Equal(3, ActiveCount(CreateTargets));
             Assert.Equal(updates + 3, UpdatesRun());
+
+            Root.gameObject.SetActive(false);
+            SetRoomCount(2);
+            Root.gameObject.SetActive(true);
+            Frame(0.1f);
+            Assert.Equal(2, GameFlowMC.gMaxPlayers);
+            Assert.Equal(2, ActiveCount(CreateTargets));
         }
 
         [Fact]
