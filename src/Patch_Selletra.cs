@@ -16,16 +16,16 @@ namespace FTK_MultiMax_Rework
         {
             if (__instance.m_CharacterOverworld) //如果检测为玩家
             {
-                int num = __instance.m_DioramaTargetIndex;
+                int index = __instance.m_DioramaTargetIndex;
                 // Player indices run from 0 to Count-1, left to right, so index 0 has no left
                 // neighbour.
-                if (num == 0)  // 如果自身为最左边
+                if (index == 0)  // 如果自身为最左边
                 {
                     __result = null;
                     return false;
                 }
 
-                CharacterDummy characterDummy = EncounterSession.Instance.GetPlayerDummyByDioramaTargetIndex(num - 1); //获取左边的角色
+                CharacterDummy characterDummy = EncounterSession.Instance.GetPlayerDummyByDioramaTargetIndex(index - 1); //获取左边的角色
                 if (characterDummy && characterDummy.m_IsAlive && characterDummy.m_CharacterOverworld.m_CharacterStats.m_IsInCombat)
                 {
                     __result = characterDummy;
@@ -34,17 +34,16 @@ namespace FTK_MultiMax_Rework
             }
             else
             {
-                EnemyDummy enemyDummy = (EnemyDummy)__instance; //判定为敌人
-                int num = __instance.m_DioramaTargetIndex; //获取该敌人的序列
+                int index = __instance.m_DioramaTargetIndex; //获取该敌人的序列
                 // Enemy diorama indices do not run left to right: 1 is the leftmost slot, 0 the
                 // middle and 2 the rightmost.
-                if (num == 1)  // 如果是最左边的敌人
+                if (index == 1)  // 如果是最左边的敌人
                 {
                     __result = null;
                     return false;
                 }
 
-                if (num == 0)  // 如果是中间的敌人
+                if (index == 0)  // 如果是中间的敌人
                 {
                     CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(1); //获取左边的角色
                     if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
@@ -55,7 +54,7 @@ namespace FTK_MultiMax_Rework
                 }
                 else
                 {
-                    if (num == 2) //如果是右边的敌人
+                    if (index == 2) //如果是右边的敌人
                     {
                         CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(0); //获取中间的角色
                         if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
@@ -82,17 +81,17 @@ namespace FTK_MultiMax_Rework
         {
             if (__instance.m_CharacterOverworld) //如果检测为玩家
             {
-                int num = __instance.m_DioramaTargetIndex; //获取该角色序列
-                int num2 = EncounterSession.Instance.m_PlayerDummies.Count; //获取玩家数量
+                int index = __instance.m_DioramaTargetIndex; //获取该角色序列
+                int playerCount = EncounterSession.Instance.m_PlayerDummies.Count; //获取玩家数量
                 // The last player index has no right neighbour. Otherwise the right-hand player
                 // must be alive and still in combat.
-                if (num == num2 - 1)  // 如果自身为最右边
+                if (index == playerCount - 1)  // 如果自身为最右边
                 {
                     __result = null;
                     return false;
                 }
 
-                CharacterDummy characterDummy = EncounterSession.Instance.GetPlayerDummyByDioramaTargetIndex(num + 1); //获取右边的角色
+                CharacterDummy characterDummy = EncounterSession.Instance.GetPlayerDummyByDioramaTargetIndex(index + 1); //获取右边的角色
                 if (characterDummy && characterDummy.m_CharacterOverworld.m_CharacterStats.m_IsInCombat && characterDummy.m_IsAlive)
                 {
                     __result = characterDummy;
@@ -101,15 +100,14 @@ namespace FTK_MultiMax_Rework
             }
             else
             {
-                EnemyDummy enemyDummy = (EnemyDummy)__instance; //判定为敌人
-                int num = __instance.m_DioramaTargetIndex; //获取该敌人的序列
-                if (num == 2) // 如果是最右边的敌人
+                int index = __instance.m_DioramaTargetIndex; //获取该敌人的序列
+                if (index == 2) // 如果是最右边的敌人
                 {
                     __result = null;
                     return false;
                 }
 
-                if (num == 0)  // 如果是中间的敌人
+                if (index == 0)  // 如果是中间的敌人
                 {
                     CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(2); //获取右边的角色
                     if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
@@ -120,7 +118,7 @@ namespace FTK_MultiMax_Rework
                 }
                 else
                 {
-                    if (num == 1) //如果是最左边的敌人
+                    if (index == 1) //如果是最左边的敌人
                     {
                         CharacterDummy characterDummy = EncounterSession.Instance.GetEnemyDummyByDioramaTargetIndex(0); //获取中间的角色
                         if (characterDummy && characterDummy.m_IsAlive && !characterDummy.m_DidFlee)
