@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using System.Runtime.CompilerServices;
 using System;
 
 namespace FTK_MultiMax_Rework
@@ -149,24 +148,24 @@ namespace FTK_MultiMax_Rework
             // The victim ID in _ddi must resolve to a dummy, because its GameLogID is read for the
             // log line without a check.
             CharacterDummy characterDummy = EncounterSession.Instance.GetDummyByFID(_ddi.m_VictimID);
-            string weaponName2 = string.Empty;
+            string weaponName = string.Empty;
             if (__instance is EnemyDummy)
             {
-                weaponName2 = ((EnemyInfo)(EnemyDummy)__instance).m_EnemyCombat.m_WeaponAsset.name;
+                weaponName = ((EnemyDummy)__instance).m_EnemyCombat.m_WeaponAsset.name;
             }
             else
             {
-                weaponName2 = __instance.m_CharacterOverworld.m_WeaponID.ToString();
+                weaponName = __instance.m_CharacterOverworld.m_WeaponID.ToString();
             }
             string text = "[PlayAttackSequence] " + __instance.GameLogID + " attacking " + characterDummy.GameLogID;
-            text = text + " with " + weaponName2 + "(" + _ddi.m_Prof + ")";
+            text = text + " with " + weaponName + "(" + _ddi.m_Prof + ")";
             text = text + ", expected result: " + _ddi.m_AttackResponse.ToString();
             EncounterSession.Instance.AddCombatEventToActiveLogEntry(text, _addIfPending: false);
             // m_AttackInfo is set here and read back by the proficiency lookups and the victim
             // lookup below.
             __instance.m_AttackInfo = _ddi;
             __instance.m_PostAttackHealthMod = _ddi.m_AttackerHealthMod;
-            bool flag = false;
+            bool isGunShot = false;
             // The ID cast from -1 marks an attack with no proficiency. The proficiency table is
             // only looked up for real IDs.
             if (_ddi.m_Prof != unchecked((GridEditor.FTK_proficiencyTable.ID)(-1)))
@@ -177,7 +176,7 @@ namespace FTK_MultiMax_Rework
                     {
                         // A suicide proficiency replaces the health change from _ddi with the
                         // attacker's whole current health.
-                        __instance.m_PostAttackHealthMod = ((EnemyInfo)(EnemyDummy)__instance).m_CurrentHealth;
+                        __instance.m_PostAttackHealthMod = ((EnemyDummy)__instance).m_CurrentHealth;
                     }
                     else
                     {
@@ -186,32 +185,32 @@ namespace FTK_MultiMax_Rework
                 }
                 if (GridEditor.FTK_proficiencyTableDB.Get(__instance.m_AttackInfo.m_Prof).m_GunShot)
                 {
-                    flag = true;
+                    isGunShot = true;
                 }
             }
             __instance.m_ActionAnimationPlayed = true;
             if (_ddi.m_WeaponType == Weapon.WeaponType.Instrument)
             {
-                bool num = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
+                bool luteHit = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
                 {
                     _ddi
                 });
-                bool b = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
+                bool luteHit1 = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
                 {
                     _ddi1
                 });
-                bool b2 = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
+                bool luteHit2 = (bool)AccessTools.Method(typeof(CharacterDummy), "IsSuccessLuteAttack").Invoke(null, new object[]
                 {
                     _ddi2
                 });
                 // The value passed on is true if any of the three damage infos counts as a
                 // successful lute attack.
-                bool luteMiss = num || b || b2;
-                __instance.m_EventListener.SetLuteHitMiss(luteMiss);
+                bool anyLuteHit = luteHit || luteHit1 || luteHit2;
+                __instance.m_EventListener.SetLuteHitMiss(anyLuteHit);
             }
             else if (_ddi.m_WeaponType == Weapon.WeaponType.Gun)
             {
-                if (flag) // 如果是枪械技能
+                if (isGunShot) // 如果是枪械技能
                 {
                     // Ammo drops by one only for a gun whose proficiency is flagged as a gun shot.
                     // Gun attacks without such a proficiency keep their ammo.
@@ -223,20 +222,20 @@ namespace FTK_MultiMax_Rework
             {
                 // The perfect-strike text appears only for a player using a normal attack, with
                 // either no proficiency or one that fills all slots.
-                bool flag2 = true;
+                bool showPerfectStrike = true;
                 if (__instance is EnemyDummy)
                 {
-                    flag2 = false;
+                    showPerfectStrike = false;
                 }
                 else if (_ddi.m_SpecialAttack > CharacterDummy.SpecialAttack.None)
                 {
-                    flag2 = false;
+                    showPerfectStrike = false;
                 }
                 else if (_ddi.m_Prof != unchecked((GridEditor.FTK_proficiencyTable.ID)(-1)) && !GridEditor.FTK_proficiencyTableDB.GetDB().GetEntry(_ddi.m_Prof).m_FullSlots)
                 {
-                    flag2 = false;
+                    showPerfectStrike = false;
                 }
-                if (flag2)
+                if (showPerfectStrike)
                 {
                     __instance.SpawnHudTextRPC(FTKHub.Localized<Google2u.TextMisc>("STR_HudPerfect"), string.Empty, HudTextManager.HudTextID.PerfectStrike, unchecked((GridEditor.FTK_proficiencyTable.ID)(-1)));
                 }
@@ -248,11 +247,11 @@ namespace FTK_MultiMax_Rework
                 HitEffectManager.Instance.GetFizzleEffect().Play(__instance.m_EventListener, _ddi, HitEffect.Flag.AttackerOnly, _wait: true);
                 __instance.SpawnHudTextRPC(FTKHub.Localized<Google2u.TextMisc>("STR_HudFizzle"), string.Empty, HudTextManager.HudTextID.PerfectStrike, unchecked((GridEditor.FTK_proficiencyTable.ID)(-1)));
             }
-            CharacterDummy dummyByFID = EncounterSession.Instance.GetDummyByFID(__instance.m_AttackInfo.m_VictimID);
+            CharacterDummy mainVictim = EncounterSession.Instance.GetDummyByFID(__instance.m_AttackInfo.m_VictimID);
             // The main victim's defend state is set and its other-victims list is emptied before
             // the secondary hits are added to it.
-            dummyByFID.SetDefendType(__instance, _ddi);
-            dummyByFID.m_OtherVictims.Clear();
+            mainVictim.SetDefendType(__instance, _ddi);
+            mainVictim.m_OtherVictims.Clear();
 
             // The list synced from other players takes priority. Only when nothing was received
             // are the local _ddi1 and _ddi2 used, so a received list of any length replaces them.
@@ -262,9 +261,7 @@ namespace FTK_MultiMax_Rework
                 Main.combatAoeReworksDDI_list_receive.Add(_ddi2);
             }
 
-            string text2 = " [CharacterDummy_PlayAttackSequence_Prefix] combatAoeReworksDDI_list_receive 长度为: ";
-            int count = Main.combatAoeReworksDDI_list_receive.Count;
-            Debug.Log(text2 + count.ToString());
+            Debug.Log(" [CharacterDummy_PlayAttackSequence_Prefix] combatAoeReworksDDI_list_receive 长度为: " + Main.combatAoeReworksDDI_list_receive.Count.ToString());
             foreach (DummyDamageInfo dummyDamageInfo in Main.combatAoeReworksDDI_list_receive)
             {
                 if (dummyDamageInfo != null)
@@ -273,13 +270,13 @@ namespace FTK_MultiMax_Rework
                     // change after the sequence is the sum over the main target and all extra
                     // targets.
                     __instance.m_PostAttackHealthMod += dummyDamageInfo.m_AttackerHealthMod;
-                    CharacterDummy dummyByFID2 = EncounterSession.Instance.GetDummyByFID(dummyDamageInfo.m_VictimID);
-                    dummyByFID2.SetDefendType(__instance, dummyDamageInfo);
+                    CharacterDummy otherVictim = EncounterSession.Instance.GetDummyByFID(dummyDamageInfo.m_VictimID);
+                    otherVictim.SetDefendType(__instance, dummyDamageInfo);
                     // A dummy is listed in m_OtherVictims at most once, even if several entries
                     // name it.
-                    if (!dummyByFID.m_OtherVictims.Contains(dummyByFID2))
+                    if (!mainVictim.m_OtherVictims.Contains(otherVictim))
                     {
-                        dummyByFID.m_OtherVictims.Add(dummyByFID2);
+                        mainVictim.m_OtherVictims.Add(otherVictim);
                     }
                 }
             }
@@ -287,10 +284,9 @@ namespace FTK_MultiMax_Rework
             // no leftover secondary hits. Clearing them earlier would drop the received victims.
             Main.combatAoeReworksDDI_list.Clear();
             Main.combatAoeReworksDDI_list_receive.Clear();
-            count = (int)_ddi.m_SpecialAttack;
             // The special attack value selects which ability coroutine plays. Values without a
             // case go to the ordinary completion.
-            switch (count)
+            switch ((int)_ddi.m_SpecialAttack)
             {
                 case 1:
                     StartSkillAbility(__instance, 4, _attackAnim, _ddi, _ddi1, _ddi2);
