@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Rewired;
 
 namespace FTK_MultiMax_Rework
 {
@@ -58,7 +57,7 @@ namespace FTK_MultiMax_Rework
             {
                 foreach (CharacterDummy characterDummy in _aa.m_AoeTargets)
                 {
-                    Debug.Log($" [DamageCalculator__finishEngageAttack] 获取的AOE对象为:  " + characterDummy.GameLogID);
+                    Debug.Log(" [DamageCalculator__finishEngageAttack] 获取的AOE对象为:  " + characterDummy.GameLogID);
                     AttackAttempt aa2 = _aa;
                     aa2.m_DamagedDummy = characterDummy;
                     aa2.m_VictimHealthStart = aa2.m_DamagedDummy.GetCurrentHealth();
@@ -69,24 +68,23 @@ namespace FTK_MultiMax_Rework
                         // calculated with the _aoeDmgMod that was passed in.
                         _aoeDmgMod = 0.5f; //我猜为0.5就是指伤害减半
                     }
-                    object obj = AccessTools.Method(typeof(DamageCalculator), "_calcDamage", null, null).Invoke(null, new object[]
+                    list_ddi.Add((DummyDamageInfo)AccessTools.Method(typeof(DamageCalculator), "_calcDamage", null, null).Invoke(null, new object[]
                     {
                             aa2,
                             _dmgMod * _aoeDmgMod,
                             false,
                             _consumable,
                             _cheatType
-                    });
-                    list_ddi.Add((DummyDamageInfo)obj);
+                    }));
                 }
 
-                foreach (var DAOE_ddi in list_ddi)
+                foreach (var aoeDdi in list_ddi)
                 {
                     // Duplicates are found by reference and skipped.
-                    if (!Main.combatAoeReworksDDI_list.Contains(DAOE_ddi))
+                    if (!Main.combatAoeReworksDDI_list.Contains(aoeDdi))
                     {
-                        Main.combatAoeReworksDDI_list.Add(DAOE_ddi);
-                        Debug.Log($" [DamageCalculator__finishEngageAttack] 目标为 " + DAOE_ddi.m_AttackResponse.ToString());
+                        Main.combatAoeReworksDDI_list.Add(aoeDdi);
+                        Debug.Log(" [DamageCalculator__finishEngageAttack] 目标为 " + aoeDdi.m_AttackResponse.ToString());
                     }
                 }
 
@@ -94,10 +92,10 @@ namespace FTK_MultiMax_Rework
                 // build up across calls until the attack sequence clears the list.
                 if (Main.combatAoeReworksDDI_list.Count >= 3)
                 {
-                    Main rpcPatchInstance = Main.Instance;
-                    if (rpcPatchInstance != null)
+                    Main main = Main.Instance;
+                    if (main != null)
                     {
-                        rpcPatchInstance._SyncAttactAoeRPC();
+                        main._SyncAttactAoeRPC();
                     }
                     else
                     {
@@ -127,30 +125,29 @@ namespace FTK_MultiMax_Rework
         public static bool EncounterSession_GetAoeTargets_Prefix(ref List<CharacterDummy> __result, EncounterSession __instance, CharacterDummy _target, CharacterDummy.TargetType _targetType, List<CharacterDummy.DefendMarkerType> _markerTypes = null)
         {
             List<CharacterDummy> list = new List<CharacterDummy>();
-            
-            int num = (int)_targetType; 
+
             if (_markerTypes != null)
             {
                 // The marker list is refilled index for index with the returned targets, so marker
                 // i belongs to target i.
                 _markerTypes.Clear();
             }
-            // Type 3 yields no extra targets. Types other than 1 to 4 also end with an empty list.
-            if (num == 3)
+            // Self yields no extra targets. Any other type not handled below also ends with an empty list.
+            if (_targetType == CharacterDummy.TargetType.Self)
             {
                 __result = list;
                 return false;
             }
-            // Types 2 and 4 hit everyone else on the target's side: enemies that are alive and
+            // AllHostile and AllNonHostile hit everyone else on the target's side: enemies that are alive and
             // have not fled, or players in combat with health above zero. The target itself is
             // never included.
-            if (num == 2 || num == 4)
+            if (_targetType == CharacterDummy.TargetType.AllHostile || _targetType == CharacterDummy.TargetType.AllNonHostile)
             {
                 if (_target is EnemyDummy)
                 {
                     foreach (EnemyDummy enemyDummy in __instance.m_EnemyDummies.Values)
                     {
-                        if (!(enemyDummy == _target) && ((EnemyInfo)enemyDummy).m_CurrentHealth > 0 && !((CharacterDummy)enemyDummy).m_DidFlee)
+                        if (!(enemyDummy == _target) && enemyDummy.m_CurrentHealth > 0 && !enemyDummy.m_DidFlee)
                         {
                             list.Add(enemyDummy);
                             if (_markerTypes != null)
@@ -181,9 +178,9 @@ namespace FTK_MultiMax_Rework
                     }
                 }
             }
-            else if (num == 1)
+            else if (_targetType == CharacterDummy.TargetType.SingleTarget)
             {
-                // Type 1 takes the immediate left and right neighbours through the patched
+                // SingleTarget takes the immediate left and right neighbours through the patched
                 // lookups, so it gives at most two targets.
                 CharacterDummy leftDummy = _target.GetLeftDummy();
                 if (leftDummy)
