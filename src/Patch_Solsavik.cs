@@ -132,15 +132,16 @@ namespace FTK_MultiMax_Rework
                 // i belongs to target i.
                 _markerTypes.Clear();
             }
-            // Self yields no extra targets. Any other type not handled below also ends with an empty list.
+            // Self yields no extra targets. Any other type not handled below also ends with an
+            // empty list.
             if (_targetType == CharacterDummy.TargetType.Self)
             {
                 __result = list;
                 return false;
             }
-            // AllHostile and AllNonHostile hit everyone else on the target's side: enemies that are alive and
-            // have not fled, or players in combat with health above zero. The target itself is
-            // never included.
+            // AllHostile and AllNonHostile hit everyone else on the target's side: enemies that
+            // are alive and have not fled, or players in combat with health above zero. The target
+            // itself is never included.
             if (_targetType == CharacterDummy.TargetType.AllHostile || _targetType == CharacterDummy.TargetType.AllNonHostile)
             {
                 if (_target is EnemyDummy)
